@@ -16,9 +16,9 @@ namespace BioAPI.framework.h_layer
         // Bit 0x08 of Operations: the BSP captures, processes and matches in separate calls
         internal static readonly BioAPI_BSP_SCHEMA[] InstalledBSPs = {
             new BioAPI_BSP_SCHEMA { ModuleId = new Guid("5b1e7d2a-0c41-4e8e-9a53-1f0b6c2d8e01"),
-                Description = "Stand-in fingerprint BSP (capture, process, verify match)", Operations = 0x0F },
+                Description = "Stand-in BSP (process apart)", Operations = 0x0F },
             new BioAPI_BSP_SCHEMA { ModuleId = new Guid("5b1e7d2a-0c41-4e8e-9a53-1f0b6c2d8e02"),
-                Description = "Stand-in fingerprint BSP (integrated verify)", Operations = 0x07 }
+                Description = "Stand-in BSP (integrated verify)", Operations = 0x07 }
         };
 
         internal static bool Initialized;

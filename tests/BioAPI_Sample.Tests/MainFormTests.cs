@@ -125,7 +125,7 @@ public class MainFormTests : IDisposable
         Start();
         ComboBox combo = Field<ComboBox>(form, "comboBox_EnumTech");
 
-        Assert.Equal(new[] { "Stand-in fingerprint BSP (capture, process, verify match)", "Stand-in fingerprint BSP (integrated verify)" },
+        Assert.Equal(new[] { "Stand-in BSP (process apart)", "Stand-in BSP (integrated verify)" },
             combo.Items.Cast<object>().Select(combo.GetItemText));
     }
 
