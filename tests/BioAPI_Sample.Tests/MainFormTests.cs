@@ -218,6 +218,16 @@ public class MainFormTests : IDisposable
         Assert.Contains("Type not allowed in a template file", console.ToString());
     }
 
+    [Fact]
+    public void Verify_BeforeChoosingABsp_IsAnError()
+    {
+        Start();
+        using (FileStream file = File.Create(Path.GetFullPath("c:\\alice.bir")))
+            new BinaryFormatter().Serialize(file, new bioapi_type.BioAPI_BIR { BiometricData = new byte[] { 1 } });
+
+        Assert.Equal("BioAPI error: BioAPI Error Code: BioAPI_ERRCODE_INVALID_MODULE_HANDLE", Click("button_Verify", "alice"));
+    }
+
     [Theory]
     [InlineData(0)]
     [InlineData(1)]

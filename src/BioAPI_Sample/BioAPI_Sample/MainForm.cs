@@ -514,7 +514,7 @@ public class MainForm : System.Windows.Forms.Form
             if(ret != BioAPI_RETURN.BioAPI_OK)
                 MessageBox.Show("User not enrolled", "Bad User Id", MessageBoxButtons.OK, MessageBoxIcon.Error);
             else {
-                if((CurrSchema.Operations & 0x08) != 0x00) { /* if then explicitly do a Process function */
+                if(CurrSchema != null && (CurrSchema.Operations & 0x08) != 0x00) { /* if then explicitly do a Process function */
                     try {
                         ret = bioapi_api.BioAPI_Capture(gModuleHandle, BioAPI_BIR_PURPOSE.BioAPI_PURPOSE_VERIFY, ref CapturedTemplate, -1, ref FailureBIR);
                         }
