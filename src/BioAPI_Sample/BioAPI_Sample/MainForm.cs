@@ -272,9 +272,9 @@ public class MainForm : System.Windows.Forms.Form
 		BioAPI_RETURN  ret;
       
 		// First pass with no storage asks how many BSPs are installed
-		UInt32 numBSP = 0, bufSize = 0, numRetBSPs = 0;
+		UInt32 numBSP = 0, numReturned = 0, arraySize = 0;
 
-		ret = bioapi_api.BioAPI_EnumModules(null, 0, ref numBSP, ref bufSize);
+		ret = bioapi_api.BioAPI_EnumModules(null, 0, ref numBSP, ref numReturned);
 
 		if (ret != BioAPI_RETURN.BioAPI_OK)
 		{
@@ -282,13 +282,13 @@ public class MainForm : System.Windows.Forms.Form
 		}
 		else
 		{
-			numRetBSPs = numBSP;
+			arraySize = numBSP;
 
 			BioAPI_BSP_SCHEMA[] bspSchemaArray = new BioAPI_BSP_SCHEMA[numBSP];
 
 			if (bspSchemaArray != null)
 			{
-				for(int j=0; j < numRetBSPs; j++)
+				for(int j=0; j < arraySize; j++)
 				{
 					bspSchemaArray [j] = new BioAPI_BSP_SCHEMA(); 
 				}
@@ -300,7 +300,7 @@ public class MainForm : System.Windows.Forms.Form
 			}
 
 			try {
-				ret = bioapi_api.BioAPI_EnumModules(bspSchemaArray, numRetBSPs, ref numBSP, ref bufSize);
+				ret = bioapi_api.BioAPI_EnumModules(bspSchemaArray, arraySize, ref numBSP, ref numReturned);
 				} 
 			catch (Exception ex)
 				{
@@ -322,7 +322,7 @@ public class MainForm : System.Windows.Forms.Form
 				BspSchemaTable.Columns.Add("Description");
 				BspSchemaTable.Columns.Add("Schema", typeof(BioAPI_BSP_SCHEMA));
 
-				for (UInt32 j=0; j < bufSize; j++)
+				for (UInt32 j=0; j < numReturned; j++)
 				{
 					DataRow newBspRow = BspSchemaTable.NewRow ();
 
