@@ -268,7 +268,6 @@ public class MainForm : System.Windows.Forms.Form
 
     private void MainForm_Load(object sender, System.EventArgs e)
     {
-		BioAPI_VERSION BioAPIVersion = new BioAPI_VERSION(1, 10);
 		BioAPI_RETURN  ret;
       
 		// First pass with no storage asks how many BSPs are installed
@@ -488,7 +487,7 @@ public class MainForm : System.Windows.Forms.Form
         string scannedName = textBox_UserID.Text;
         BioAPI_INPUT_BIR EnrolledBir;
         BioAPI_INPUT_BIR CapturedBir = new BioAPI_INPUT_BIR();
-        BioAPI_INPUT_BIR CapturedInputBir = new BioAPI_INPUT_BIR();;
+        BioAPI_INPUT_BIR CapturedInputBir = new BioAPI_INPUT_BIR();
         BioAPI_FAR FarIn = 0;
         BioAPI_FAR FarOut = 0;
         BioAPI_BOOL Result = BioAPI_BOOL.BioAPI_FALSE;
