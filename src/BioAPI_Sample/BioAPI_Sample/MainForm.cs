@@ -646,7 +646,7 @@ public class MainForm : System.Windows.Forms.Form
     {
         string OutfileName;
         BioAPI_BIR RawBir = null; // allocated, filled-in in call below 
-        BioAPI_RETURN ret = 0;
+        BioAPI_RETURN ret = BioAPI_RETURN.BioAPI_OK;
 
         try {
             ret = bioapi_api.BioAPI_GetBIRFromHandle(gModuleHandle, BirHandle, ref RawBir);
